@@ -1,0 +1,9 @@
+namespace WebUpdaterClient_Windows
+{
+    public enum InstalPathType
+    {
+        ProjectDestination,
+        ProjectDestination_SubFolder,
+        ApplicationData
+    }
+}
