@@ -11,7 +11,7 @@ namespace DebianWebUpdaterClient_Windows
 {
     public class WebModel
     {
-        public const string Host = "http://update.example/DebianUpdater/";
+        public static string Host => Environment.GetEnvironmentVariable("UPDATE_HOST") ?? "http://update.example/DebianUpdater/";
 
         public static Version GetLastVersion(string project)
         {

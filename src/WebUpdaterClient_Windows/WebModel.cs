@@ -19,6 +19,11 @@ namespace WebUpdaterClient_Windows
     {
         public const string Host = "https://updates.example/Updater/";
 
+        /// <summary>
+        /// The update server: UPDATE_HOST when it is set, else Host; read at each use.
+        /// </summary>
+        public static string HostUrl => Environment.GetEnvironmentVariable("UPDATE_HOST") ?? Host;
+
 
         // Receive the last available version from the update server.
         // Returns null when the server cannot be reached or answers with nonsense.
@@ -28,7 +33,7 @@ namespace WebUpdaterClient_Windows
 
             // The project name is appended unescaped, so a name with '&', '#' or spaces changes
             // the query the server sees.
-            string url = Host + @"Download/GetLastVersion?" + @"project=" + project;
+            string url = HostUrl + @"Download/GetLastVersion?" + @"project=" + project;
 
             using HttpClient client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
@@ -129,7 +134,7 @@ namespace WebUpdaterClient_Windows
         private static async Task<DownloadResult> DownloadAndExtractAsync(string projectPath, LocalState local, string project, string version)
         {
             string manifestPath = Path.Combine(projectPath, "manifest.xml");
-            string url = Host + @"Download/LoadProject";
+            string url = HostUrl + @"Download/LoadProject";
 
             using HttpClient httpClient = new HttpClient();
             // Thirty minutes, because the server builds the package before the response headers
@@ -454,7 +459,7 @@ namespace WebUpdaterClient_Windows
         public static bool NeedToUpdate(string projectPath, LocalState local, string project, string version)
         {
             string manifestPath = Path.Combine(projectPath, "manifest.xml");
-            string api_url = Host + "Download/NeedToUpdate";
+            string api_url = HostUrl + "Download/NeedToUpdate";
 
             using HttpClient httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromMinutes(30);
