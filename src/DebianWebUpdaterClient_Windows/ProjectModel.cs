@@ -48,6 +48,7 @@ namespace DebianWebUpdaterClient_Windows
 
         public static bool Update()
         {
+            bool updated = false; // Лишние файлы удаляются только после обновления
             try
             {
                 isUpdating = true;
@@ -71,7 +72,8 @@ namespace DebianWebUpdaterClient_Windows
                             $"\n\nUpdate?", "Question", MessageBoxButton.YesNo, MessageBoxImage.Question);
                         if (result == MessageBoxResult.Yes)
                         { //Полное обновление
-                            if (!WebModel.SendManifestAndUpdateProjectAsync(ProjectPath, Name, lastVersion.ToString()).Result)
+                            updated = WebModel.SendManifestAndUpdateProjectAsync(ProjectPath, Name, lastVersion.ToString()).Result;
+                            if (!updated)
                             { Status = "Could not connect to server!"; }
                         }
                     }
@@ -87,7 +89,7 @@ namespace DebianWebUpdaterClient_Windows
 
             try
             {
-                if (ClearRedundantFiles) CleanFiles(ProjectPath);
+                if (ClearRedundantFiles && updated) CleanFiles(ProjectPath);
             }
             catch (Exception ex)
             {
@@ -170,8 +172,8 @@ namespace DebianWebUpdaterClient_Windows
                     }
                 }
 
-                // Удаляем папки без файлов
-                var directories = Directory.GetDirectories(projectPath, "*", SearchOption.AllDirectories);
+                // Удаляем папки без файлов, сначала вложенные
+                var directories = Directory.GetDirectories(projectPath, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length);
                 foreach (var dir in directories)
                 {
                     if (!Directory.EnumerateFileSystemEntries(dir).Any())

@@ -15,7 +15,7 @@ namespace DebianWebUpdaterClient_Windows
 
         public static Version GetLastVersion(string project)
         {
-            string url = $"{WebModel.Host}Download/GetLastVersion?project={project}";
+            string url = $"{WebModel.Host}Download/GetLastVersion?project={Uri.EscapeDataString(project)}";
             using var client = new HttpClient() { Timeout = TimeSpan.FromSeconds(10) };
 
             Console.WriteLine("Читання версії з серверу...");
@@ -72,7 +72,7 @@ namespace DebianWebUpdaterClient_Windows
                 ProjectModel.Status = $"Error: {response.StatusCode}";
                 return false;
             }
-            if (response.Content.Headers.ContentType.MediaType == "application/zip")
+            if (response.Content.Headers.ContentType?.MediaType == "application/zip")
             {
                 // Выводим сообщение о начале загрузки
                 ProjectModel.Status = "Downloading new version. Please wait...";

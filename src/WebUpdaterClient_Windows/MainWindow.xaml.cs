@@ -527,8 +527,9 @@ namespace WebUpdaterClient_Windows
 
                 Logger.Write($"Cleanup finished: {removed} files deleted.");
 
-                // Leftover folders from previous versions.
-                foreach (string dir in Directory.GetDirectories(projectPath, "*", SearchOption.AllDirectories))
+                // Leftover folders from previous versions, deepest first, so a parent is empty once
+                // its empty subfolders are gone.
+                foreach (string dir in Directory.GetDirectories(projectPath, "*", SearchOption.AllDirectories).OrderByDescending(d => d.Length))
                 {
                     if (!Directory.EnumerateFileSystemEntries(dir).Any())
                     {

@@ -31,9 +31,8 @@ namespace WebUpdaterClient_Windows
         {
             error = null;
 
-            // The project name is appended unescaped, so a name with '&', '#' or spaces changes
-            // the query the server sees.
-            string url = HostUrl + @"Download/GetLastVersion?" + @"project=" + project;
+            // The project name is escaped, so a name with '&', '#' or spaces reaches the server whole.
+            string url = HostUrl + @"Download/GetLastVersion?" + @"project=" + Uri.EscapeDataString(project);
 
             using HttpClient client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
