@@ -75,7 +75,7 @@ namespace WebUpdaterClient_Windows
         /// </summary>
         private static string ApplicationPath => Process.GetCurrentProcess().MainModule.FileName;
         #endregion
-        #region INotifyPropertyChanged implimentation
+        #region INotifyPropertyChanged implementation
         /// <summary>
         /// The properties are static, so the change event is static too. WPF binds to it by its
         /// name, StaticPropertyChanged.
@@ -136,7 +136,7 @@ namespace WebUpdaterClient_Windows
 
                 if (serverVer != null)
                 {
-                    Status = "Last version: " + serverVer.ToString();
+                    Status = "Last version: " + serverVer;
 
                     // Created before inspection, so InspectLocal always gets an existing folder,
                     // even on first install.
@@ -585,7 +585,7 @@ namespace WebUpdaterClient_Windows
         #region Main thread
         public static void UpdateThread()
         {
-            // The window constructor is the only caller shown, so in practice this runs once.
+            // The window constructor is the only caller, so in practice this runs once.
             if (isUpdating)
             {
                 MessageBox.Show("Updating in progress. Please, wait!");
@@ -642,8 +642,7 @@ namespace WebUpdaterClient_Windows
 
             // Returns null when there is no MainFile element. A missing or unreadable manifest
             // throws.
-            string mainFile = manifest.Root.Element("MainFile")?.Value;
-            return mainFile;
+            return manifest.Root.Element("MainFile")?.Value;
         }
         #endregion
     }

@@ -32,7 +32,7 @@ namespace WebUpdaterClient_Windows
             error = null;
 
             // The project name is escaped, so a name with '&', '#' or spaces reaches the server whole.
-            string url = HostUrl + @"Download/GetLastVersion?" + @"project=" + Uri.EscapeDataString(project);
+            string url = HostUrl + "Download/GetLastVersion?project=" + Uri.EscapeDataString(project);
 
             using HttpClient client = new HttpClient();
             client.Timeout = TimeSpan.FromSeconds(10);
@@ -133,7 +133,7 @@ namespace WebUpdaterClient_Windows
         private static async Task<DownloadResult> DownloadAndExtractAsync(string projectPath, LocalState local, string project, string version)
         {
             string manifestPath = Path.Combine(projectPath, "manifest.xml");
-            string url = HostUrl + @"Download/LoadProject";
+            string url = HostUrl + "Download/LoadProject";
 
             using HttpClient httpClient = new HttpClient();
             // Thirty minutes, because the server builds the package before the response headers
@@ -458,7 +458,7 @@ namespace WebUpdaterClient_Windows
         public static bool NeedToUpdate(string projectPath, LocalState local, string project, string version)
         {
             string manifestPath = Path.Combine(projectPath, "manifest.xml");
-            string api_url = HostUrl + "Download/NeedToUpdate";
+            string url = HostUrl + "Download/NeedToUpdate";
 
             using HttpClient httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromMinutes(30);
@@ -480,7 +480,7 @@ namespace WebUpdaterClient_Windows
             HttpResponseMessage response;
             try
             {
-                response = httpClient.PostAsync(api_url, form).Result;
+                response = httpClient.PostAsync(url, form).Result;
             }
             catch (Exception ex)
             {
@@ -504,7 +504,7 @@ namespace WebUpdaterClient_Windows
                 else
                 {
                     Logger.Write($"NeedToUpdate: server answered {(int)response.StatusCode} {response.StatusCode}.");
-                    ProjectModel.Status = "Error: " + response.StatusCode.ToString();
+                    ProjectModel.Status = "Error: " + response.StatusCode;
                 }
 
                 return false;
