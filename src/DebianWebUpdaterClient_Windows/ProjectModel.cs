@@ -60,11 +60,11 @@ namespace DebianWebUpdaterClient_Windows
                     Status = $"Last version: {lastVersion}";
                     if (!Directory.Exists(ProjectPath))
                         Directory.CreateDirectory(ProjectPath);
-                    // 3. Проверяем, нужно ли обновление
+                    // Проверяем, нужно ли обновление
                     if (WebModel.NeedToUpdate(ProjectPath, Name, lastVersion.ToString()))
                     {
                         //Проверим права доступа доступ для отправки запросов веб-серверу
-                        if (MS561Launcher.FirewallHelper.CheckRules(ApplicationPath) == false)
+                        if (!MS561Launcher.FirewallHelper.CheckRules(ApplicationPath))
                         { MS561Launcher.FirewallHelper.SetRules(ApplicationPath); }
 
 
@@ -157,7 +157,7 @@ namespace DebianWebUpdaterClient_Windows
                     projectFilesInDirectory.Add(Path.Combine(projectPath, file.Key));
 
                 // Добавляем путь исполняемого файла лаунчера (он будет в этой же папке)
-                projectFilesInDirectory.Add(Assembly.GetExecutingAssembly().Location);
+                projectFilesInDirectory.Add(ApplicationPath);
 
                 // Нормализуем пути, чтобы избежать проблем с регистром и разделителями
                 var allowedSet = new HashSet<string>(projectFilesInDirectory.Select(Path.GetFullPath));
@@ -264,7 +264,7 @@ namespace DebianWebUpdaterClient_Windows
             // Находим элемент MainFile внутри корневого элемента
             return doc.Root.Element("MainFile")?.Value;
         }
-        public static event System.EventHandler<PropertyChangedEventArgs>? StaticPropertyChanged;
+        public static event EventHandler<PropertyChangedEventArgs>? StaticPropertyChanged;
         public static void OnPropertyChanged([CallerMemberName] string prop = "") => StaticPropertyChanged?.Invoke(null, new PropertyChangedEventArgs(prop));
 #nullable disable
     }

@@ -15,7 +15,7 @@ namespace DebianWebUpdaterClient_Windows
 
         public static Version GetLastVersion(string project)
         {
-            string url = $"{WebModel.Host}Download/GetLastVersion?project={Uri.EscapeDataString(project)}";
+            string url = $"{Host}Download/GetLastVersion?project={Uri.EscapeDataString(project)}";
             using var client = new HttpClient() { Timeout = TimeSpan.FromSeconds(10) };
 
             Console.WriteLine("Читання версії з серверу...");
@@ -40,7 +40,7 @@ namespace DebianWebUpdaterClient_Windows
         public static async Task<bool> SendManifestAndUpdateProjectAsync(string projectPath, string project, string version)
         {
             string manifestPath = Path.Combine(projectPath, "manifest.xml");
-            string filePath = Host + "Download/LoadProject";
+            string url = Host + "Download/LoadProject";
             using var httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromMinutes(30);
 
@@ -63,7 +63,7 @@ namespace DebianWebUpdaterClient_Windows
             //Передача файлов
             ProjectModel.Status = "Generating update package on server...";
 
-            using var response = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, filePath)
+            using var response = await httpClient.SendAsync(new HttpRequestMessage(HttpMethod.Post, url)
             {
                 Content = form
             }, HttpCompletionOption.ResponseHeadersRead);
@@ -140,7 +140,7 @@ namespace DebianWebUpdaterClient_Windows
                 }
                 // Удалим временный zip-архив
                 File.Delete(archivePath);
-                ProjectModel.Status = $"Archive successfully extracted and files updated.";
+                ProjectModel.Status = "Archive successfully extracted and files updated.";
                 return true;
             }
             else
@@ -152,10 +152,10 @@ namespace DebianWebUpdaterClient_Windows
         }
         public static bool NeedToUpdate(string projectPath, string project, string version)
         {
-            // 1. Locate manifest.xml in install path root
+            // Locate manifest.xml in install path root
             var manifestPath = Path.Combine(projectPath, "manifest.xml");
 
-            string filePath = Host + "Download/NeedToUpdate";
+            string url = Host + "Download/NeedToUpdate";
             using var httpClient = new HttpClient();
             httpClient.Timeout = TimeSpan.FromMinutes(30);
 
@@ -175,11 +175,11 @@ namespace DebianWebUpdaterClient_Windows
             form.Add(new StringContent(project), "project");
             form.Add(new StringContent(version), "version");
 
-            // 3. Send POST request
+            // Send POST request
             HttpResponseMessage response;
             try
             {
-                response = httpClient.PostAsync(filePath, form).Result;
+                response = httpClient.PostAsync(url, form).Result;
             }
             catch (AggregateException ex)
             {
@@ -209,7 +209,7 @@ namespace DebianWebUpdaterClient_Windows
             else
             {
                 if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
-                { ProjectModel.Status = $"No need to update!"; }
+                { ProjectModel.Status = "No need to update!"; }
                 else
                 { ProjectModel.Status = $"Error: {response.StatusCode}"; }
 
